@@ -1,0 +1,5 @@
+namespace DravoRio.App.Services
+{
+    /// <summary>User appearance preference.</summary>
+    internal enum AppearancePreference { System, Light, Dark }
+}
