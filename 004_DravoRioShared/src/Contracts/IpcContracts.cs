@@ -37,3 +37,10 @@ public sealed record VpnResponse(
     VpnConnectionState State,
     string? ServerId = null,
     string? ServerDisplayName = null);
+
+public sealed record ConnectVpnPayload(
+    string Profile,
+    string Username,
+    string Password,
+    string ServerId,
+    string ServerDisplayName);

@@ -1,0 +1,3 @@
+namespace DravoRio.Shared.Models;
+
+public sealed record CountryOption(string CountryCode, string CountryName, int Total);

@@ -1,0 +1,3 @@
+namespace DravoRio.Shared.Models;
+
+public sealed record VpnCredentials(string Username, string Password);
