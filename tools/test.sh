@@ -11,4 +11,4 @@ done
 if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}"
 fi
-dotnet test DravoRio.sln
+dotnet test DravoRio.slnx

@@ -568,7 +568,7 @@ public sealed partial class MainWindow : Window
     private async Task<bool> ConnectServerAsync(VpnServer server, bool notifyFailure = true)
     {
         SetConnectionBusy(true, "Preparing secure connection…");
-        // The status timer is paused while connecting so that a GetState poll cannot overwrite the
+        // The status timer is paused while connecting so that a Status poll cannot overwrite the
         // Connecting appearance with a stale state mid-request. The finally block always restarts
         // it, even on failure.
         this.statusTimer.Stop();
@@ -593,8 +593,8 @@ public sealed partial class MainWindow : Window
         {
             var message = FriendlyError(exception);
             this.VpnErrorText.Text = message;
-            ApplyVpnStateAppearance(VpnConnectionState.Error);
-            trayIcon?.SetState(VpnConnectionState.Error, server.DisplayName, message, notify: notifyFailure, sticky: notifyFailure);
+            ApplyVpnStateAppearance(VpnConnectionState.Failed);
+            trayIcon?.SetState(VpnConnectionState.Failed, server.DisplayName, message, notify: notifyFailure, sticky: notifyFailure);
             return false;
         }
         finally
@@ -687,8 +687,8 @@ public sealed partial class MainWindow : Window
         {
             var message = FriendlyError(exception);
             this.VpnErrorText.Text = message;
-            ApplyVpnStateAppearance(VpnConnectionState.Error);
-            trayIcon?.SetState(VpnConnectionState.Error, notify: true, notification: message, sticky: true);
+            ApplyVpnStateAppearance(VpnConnectionState.Failed);
+            trayIcon?.SetState(VpnConnectionState.Failed, notify: true, notification: message, sticky: true);
         }
         finally
         {
@@ -703,7 +703,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var response = await vpnService.SendAsync(new VpnRequest(VpnCommandType.GetState));
+            var response = await vpnService.SendAsync(new VpnRequest(VpnCommandType.Status));
             ApplyVpnResponse(response, notify: true);
         }
         catch
@@ -711,8 +711,8 @@ public sealed partial class MainWindow : Window
             // Polling failures are shown without a sticky notification, because this runs every 2
             // seconds while the service is down.
             this.VpnStatusText.Text = "Service unavailable";
-            ApplyVpnStateAppearance(VpnConnectionState.Error);
-            trayIcon?.SetState(VpnConnectionState.Error, notify: true, notification: "The DravoRio Windows Service is unavailable.", sticky: false);
+            ApplyVpnStateAppearance(VpnConnectionState.Failed);
+            trayIcon?.SetState(VpnConnectionState.Failed, notify: true, notification: "The DravoRio Windows Service is unavailable.", sticky: false);
         }
     }
 
@@ -1088,7 +1088,7 @@ public sealed partial class MainWindow : Window
         {
             VpnConnectionState.Connected => "TalbetecAccentBrush",
             VpnConnectionState.Connecting or VpnConnectionState.Disconnecting => "TalbetecOrangeBrush",
-            VpnConnectionState.Error => "TalbetecCriticalBrush",
+            VpnConnectionState.Failed => "TalbetecCriticalBrush",
             _ => "TalbetecNeutralBrush"
         };
 
@@ -1248,7 +1248,7 @@ public sealed partial class MainWindow : Window
         {
             // If the service is already connected, for example because it kept the tunnel across
             // the app restart, that state is adopted instead of reconnecting.
-            var response = await vpnService.SendAsync(new VpnRequest(VpnCommandType.GetState));
+            var response = await vpnService.SendAsync(new VpnRequest(VpnCommandType.Status));
             if (response.State == VpnConnectionState.Connected)
             {
                 ApplyVpnResponse(response, notify: true);

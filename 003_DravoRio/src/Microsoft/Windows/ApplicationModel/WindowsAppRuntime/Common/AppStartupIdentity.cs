@@ -8,7 +8,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// Module initializers run before any other code in the assembly, so the runtime is loaded
         /// before the first WinRT type is touched.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.AutoInitialize.AccessWindowsAppSDK();
@@ -24,7 +24,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         {
             // The runtime reads this variable to find its files beside the app, so it must be set
             // before the load call below.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
     }
