@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using DravoRio.Service.Networking;
 using DravoRio.Shared.Constants;
 using DravoRio.Shared.Contracts;
@@ -11,7 +12,17 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
     [Fact]
     public async Task ConnectStatusAndDisconnect()
     {
-        var connected = await service.ConnectAsync(service.Profile, ServiceFixture.Username, ServiceFixture.Password);
+        var connecting = service.ConnectAsync(service.Profile, ServiceFixture.Username, ServiceFixture.Password);
+        VpnResponse status;
+        do
+        {
+            status = await service.Client.SendAsync(new VpnRequest(VpnCommandType.Status));
+        }
+        while (status.State == VpnConnectionState.Disconnected && !connecting.IsCompleted);
+
+        // Answered while the Connect is under way.
+        Assert.Equal(new VpnResponse(true, null, VpnConnectionState.Connecting, "srv-1", "Stand-in srv-1"), status);
+        var connected = await connecting;
 
         Assert.Equal(new VpnResponse(true, null, VpnConnectionState.Connected, "srv-1", "Stand-in srv-1"), connected);
         Assert.Equal(connected, await service.Client.SendAsync(new VpnRequest(VpnCommandType.Status)));
@@ -88,6 +99,20 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         Assert.False(response.Success);
         Assert.Equal(message, response.Message);
         Assert.False(service.KillSwitch.IsEnabled);
+    }
+
+    [Fact]
+    public async Task UnreadableRequestGetsAFailedReply()
+    {
+        await using var pipe = new NamedPipeClientStream(".", AppConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        await pipe.WriteAsync(BitConverter.GetBytes(3));
+        await pipe.WriteAsync("{x}"u8.ToArray());
+
+        var reply = await PipeMessage.ReadAsync<VpnResponse>(pipe);
+
+        Assert.False(reply.Success);
+        Assert.Equal("The request could not be read.", reply.Message);
     }
 
     [Fact]
