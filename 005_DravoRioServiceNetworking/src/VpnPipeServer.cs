@@ -16,21 +16,26 @@ public sealed class VpnPipeServer(OpenVpnConnection connection, ILogger<VpnPipeS
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        // The next instance listens before a connection is served: off Windows the pipe is one
+        // socket, closed with its last instance, which would reset clients waiting on it.
+        var pipe = CreatePipe();
         while (!stoppingToken.IsCancellationRequested)
         {
-            var pipe = CreatePipe();
             try
             {
                 await pipe.WaitForConnectionAsync(stoppingToken);
             }
             catch (OperationCanceledException)
             {
-                await pipe.DisposeAsync();
                 break;
             }
 
+            var next = CreatePipe();
             _ = ServeAsync(pipe, stoppingToken);
+            pipe = next;
         }
+
+        await pipe.DisposeAsync();
     }
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken stoppingToken)

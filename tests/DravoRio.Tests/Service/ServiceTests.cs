@@ -12,7 +12,8 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
     [Fact]
     public async Task ConnectStatusAndDisconnect()
     {
-        var connecting = service.ConnectAsync(service.Profile, ServiceFixture.Username, ServiceFixture.Password);
+        // explicit-exit-notify makes OpenVPN take a second or more to end the tunnel.
+        var connecting = service.ConnectAsync(service.Profile + "explicit-exit-notify 2\n", ServiceFixture.Username, ServiceFixture.Password);
         VpnResponse status;
         do
         {
@@ -34,7 +35,15 @@ public class ServiceTests(ServiceFixture service) : IClassFixture<ServiceFixture
         Assert.Contains("block v6 Block non-tunnel IPv6 weight=0", filters);
         Assert.Contains("permit v4 Permit VPN tunnel IPv4 weight=15 interface-luid=", filters);
 
-        var disconnected = await service.Client.SendAsync(new VpnRequest(VpnCommandType.Disconnect));
+        var disconnecting = service.Client.SendAsync(new VpnRequest(VpnCommandType.Disconnect));
+        do
+        {
+            status = await service.Client.SendAsync(new VpnRequest(VpnCommandType.Status));
+        }
+        while (status.State == VpnConnectionState.Connected && !disconnecting.IsCompleted);
+
+        Assert.Equal(new VpnResponse(true, null, VpnConnectionState.Disconnecting, "srv-1", "Stand-in srv-1"), status);
+        var disconnected = await disconnecting;
 
         Assert.Equal(new VpnResponse(true, null, VpnConnectionState.Disconnected), disconnected);
         Assert.False(service.KillSwitch.IsEnabled);

@@ -27,7 +27,7 @@ namespace DravoRio.App.Services
             dispatcherQueue = window.DispatcherQueue;
             icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!)
                 ?? throw new InvalidOperationException("The executable has no icon.");
-            trayIcon = new TrayIconWithContextMenu("DravoRio.App")
+            trayIcon = new TrayIconWithContextMenu
             {
                 Icon = icon.Handle,
                 ToolTip = "DravoRio",
