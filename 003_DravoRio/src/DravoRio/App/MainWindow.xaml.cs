@@ -241,6 +241,13 @@ public sealed partial class MainWindow : Window
 
     private async Task InitializeServerMapAsync()
     {
+        // A WebView2 takes its environment only once, so a second run of the setup, after a
+        // subscription refresh or a new sign-in, keeps the map that is already initialized.
+        if (this.mapReady)
+        {
+            return;
+        }
+
         try
         {
             // The WebView2 user data goes in a per-user folder under LocalApplicationData, which
@@ -304,6 +311,12 @@ public sealed partial class MainWindow : Window
             try
             {
                 var cities = await api.GetCitiesAsync(country.CountryCode);
+                // A later country pick that is already showing its own cities wins over this reply.
+                if (!ReferenceEquals(CountryCombo.SelectedItem, country))
+                {
+                    return;
+                }
+
                 // The "All cities" entry has an empty city and a count equal to the sum of the
                 // per-city totals, for example 3 + 5 = 8.
                 CityCombo.ItemsSource = new[] { new CityOption(string.Empty, country.CountryCode, country.CountryName, cities.Sum(item => item.Total)) }
@@ -1030,6 +1043,7 @@ public sealed partial class MainWindow : Window
         var connectionEstablished =
             response.State == VpnConnectionState.Connected
             && currentVpnState != VpnConnectionState.Connected;
+        var disconnecting = currentVpnState == VpnConnectionState.Disconnecting;
 
         VpnStatusText.Text = response.State.ToString();
         ApplyVpnStateAppearance(response.State);
@@ -1043,8 +1057,13 @@ public sealed partial class MainWindow : Window
             && !string.IsNullOrWhiteSpace(response.ServerId))
         {
             // Called on every Connected reply, poll replies included, so the resume target follows
-            // whatever server the service reports.
-            preferences.RememberConnectedServer(response.ServerId, response.ServerDisplayName);
+            // whatever server the service reports. A poll reply that arrives while a disconnect is
+            // under way does not save it again, so the disconnect is not undone at the next sign-in.
+            if (!disconnecting)
+            {
+                preferences.RememberConnectedServer(response.ServerId, response.ServerDisplayName);
+            }
+
             // The server details are shown only on the transition into Connected. Doing it on
             // every poll would keep resetting the user's selection while they browse.
             if (connectionEstablished)
