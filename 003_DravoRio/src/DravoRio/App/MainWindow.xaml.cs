@@ -1192,6 +1192,8 @@ public sealed partial class MainWindow : Window
         this.allowWindowClose = true;
         this.statusTimer.Stop();
         this.preferences.ClearConnectionResume();
+        // A poll reply still on its way then leaves the cleared resume state alone.
+        ApplyVpnStateAppearance(VpnConnectionState.Disconnecting);
 
         try
         {
