@@ -155,7 +155,7 @@ public sealed class DravoRioApiClient
         }
         // The size is measured in UTF-8 bytes after the whole body has been read, with a 2 MiB cap
         // (2,097,152 bytes).
-        if (System.Text.Encoding.UTF8.GetByteCount(profile) > 2 * 1024 * 1024)
+        if (System.Text.Encoding.UTF8.GetByteCount(profile) > AppConstants.MaxProfileBytes)
         {
             throw new TalbetecApiException("The OpenVPN profile exceeds the permitted size.");
         }
